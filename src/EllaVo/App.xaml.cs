@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace EllaVo
+{
+    public partial class App : Application
+    {
+    }
+}
