@@ -1,3 +1,4 @@
+using EllaVo.Services;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -30,18 +31,19 @@ namespace EllaVo
             WriteIndented = true
         };
 
-        private const string WebsiteUrl = "http://203.0.113.10:3000/";
+        private static readonly string WebsiteUrl =
+            Environment.GetEnvironmentVariable("LANNOTRO_SERVER_URL") ?? "http://203.0.113.10:3000/";
 
-        private const string RegisterUrl = "http://203.0.113.10:3000/register";
-        private const string LauncherStatusUrl = "http://203.0.113.10:3000/api/launcher/status";
-        private const string LauncherNewsUrl = "http://203.0.113.10:3000/api/launcher/news";
-        private const string ManifestUrl = "http://203.0.113.10:3000/launcher/manifest.json";
+        private static readonly string RegisterUrl = WebsiteUrl + "register";
+        private static readonly string LauncherStatusUrl = WebsiteUrl + "api/launcher/status";
+        private static readonly string LauncherNewsUrl = WebsiteUrl + "api/launcher/news";
+        private static readonly string ManifestUrl = WebsiteUrl + "launcher/manifest.json";
 
         private const string FrostborneRealmlist = "set realmlist 203.0.113.10";
         private const string ShadowmourneRealmlist = "set realmlist 203.0.113.10:3725";
         private const string CurrentLauncherVersion = "0.2.1";
 
-        private const string ClientPackageUrl = "http://203.0.113.10:3000/downloads/LannoTro_3.3.5a.zip";
+        private static readonly string ClientPackageUrl = WebsiteUrl + "downloads/LannoTro_3.3.5a.zip";
         private const long ClientPackageSize = 17674749792L;
         private const string ClientPackageSha256 = "fed612104085999e8875f077a5ed1e055aac7faaab413a33fed6a23bc2339732";
 
@@ -50,6 +52,10 @@ namespace EllaVo
         private bool maintenanceActive;
         private bool statusCheckFinished;
         private bool updateInProgress;
+
+        private readonly SettingsService settingsService = new SettingsService();
+        private readonly RealmService realmService = new RealmService();
+        private RealmStatusSnapshot? realmStatus;
 
         private static readonly string ConfigFolder =
             Path.Combine(
@@ -82,7 +88,7 @@ namespace EllaVo
             await CheckLauncherServerAsync();
             await LoadLauncherNewsAsync();
 
-            var savedPath = LoadSavedWowPath();
+            var savedPath = settingsService.LoadValidWowPath();
 
             if (!string.IsNullOrWhiteSpace(savedPath) && File.Exists(savedPath))
             {
@@ -242,8 +248,9 @@ namespace EllaVo
                 var statusResponse = JsonSerializer.Deserialize<LauncherStatusResponse>(json, JsonOptions)
                     ?? throw new Exception("The launcher server returned invalid information.");
 
-                frostborneRealmOnline = statusResponse.Realms?.Classic?.Online == true;
-                shadowmourneRealmOnline = statusResponse.Realms?.Bots?.Online == true;
+                realmStatus = await realmService.GetStatusAsync();
+                frostborneRealmOnline = realmStatus.Frostborne.Online;
+                shadowmourneRealmOnline = realmStatus.Shadowmourne.Online;
                 maintenanceActive = statusResponse.Maintenance;
 
                 ClassicRealmRadio.IsEnabled = !maintenanceActive;
@@ -959,7 +966,11 @@ namespace EllaVo
                 return;
             }
 
-            SaveWowPath(selectedPath);
+            if (!TrySaveWowPath(selectedPath))
+            {
+                return;
+            }
+
             ApplyLocalLauncherBackground(selectedPath);
 
             LauncherStatusText.Text = "LannoTro client selected.";
@@ -974,7 +985,7 @@ namespace EllaVo
                 return;
             }
 
-            var wowPath = LoadSavedWowPath();
+            var wowPath = settingsService.LoadValidWowPath();
 
             if (string.IsNullOrWhiteSpace(wowPath) || !File.Exists(wowPath))
             {
@@ -1066,7 +1077,7 @@ namespace EllaVo
                     throw new Exception("The archive extracted, but Wow.exe could not be found.");
                 }
 
-                SaveWowPath(installedWow);
+                settingsService.SaveWowPath(installedWow);
                 ApplyLocalLauncherBackground(installedWow);
 
                 LauncherStatusText.Text = "LannoTro installed successfully.";
@@ -1202,7 +1213,7 @@ namespace EllaVo
                 return;
             }
 
-            var wowPath = LoadSavedWowPath();
+            var wowPath = settingsService.LoadValidWowPath();
 
             if (string.IsNullOrWhiteSpace(wowPath) || !File.Exists(wowPath))
             {
@@ -1218,9 +1229,9 @@ namespace EllaVo
                 {
                     wowPath = AskPlayerForWowExe();
 
-                    if (!string.IsNullOrWhiteSpace(wowPath))
+                    if (!string.IsNullOrWhiteSpace(wowPath) && !TrySaveWowPath(wowPath))
                     {
-                        SaveWowPath(wowPath);
+                        wowPath = null;
                     }
                 }
 
@@ -1312,21 +1323,37 @@ namespace EllaVo
         {
             if (BotsRealmRadio.IsChecked == true)
             {
-                RealmStatusText.Text = shadowmourneRealmOnline
+                RealmStatusText.Text = (shadowmourneRealmOnline
                     ? "Selected: LannoTro - Shadowmourne — Online"
-                    : "Selected: LannoTro - Shadowmourne — Offline";
+                    : "Selected: LannoTro - Shadowmourne — Offline")
+                    + FormatRealmPopulation(realmStatus?.Shadowmourne);
 
                 return;
             }
 
-            RealmStatusText.Text = frostborneRealmOnline
+            RealmStatusText.Text = (frostborneRealmOnline
                 ? "Selected: LannoTro - Frostborne — Online"
-                : "Selected: LannoTro - Frostborne — Offline";
+                : "Selected: LannoTro - Frostborne — Offline")
+                + FormatRealmPopulation(realmStatus?.Frostborne);
+        }
+
+        private static string FormatRealmPopulation(RealmStatusInfo? realm)
+        {
+            var population = realm?.PlayersOnline is int players
+                ? $"\nPlayers online: {players}"
+                : string.Empty;
+
+            if (realm?.BotsOnline is int bots)
+            {
+                population += $"\nBots online: {bots}";
+            }
+
+            return population;
         }
 
         private void UpdatePlayButtonAvailability()
         {
-            var savedPath = LoadSavedWowPath();
+            var savedPath = settingsService.LoadValidWowPath();
             var clientExists = !string.IsNullOrWhiteSpace(savedPath) && File.Exists(savedPath);
 
             SelectClientButton.IsEnabled = !updateInProgress;
@@ -1377,6 +1404,25 @@ namespace EllaVo
             }
 
             return dialog.FileName;
+        }
+
+        private bool TrySaveWowPath(string wowPath)
+        {
+            try
+            {
+                settingsService.SaveWowPath(wowPath);
+                return true;
+            }
+            catch (ArgumentException ex)
+            {
+                MessageBox.Show(
+                    ex.Message,
+                    "LannoTro Launcher",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+
+                return false;
+            }
         }
 
         private static void SaveWowPath(string wowPath)

@@ -10,7 +10,8 @@ public sealed class RealmService
         Timeout = TimeSpan.FromSeconds(15)
     };
 
-    private const string StatusUrl = "http://203.0.113.10:3000/api/launcher/status";
+    private static string StatusUrl =>
+        (Environment.GetEnvironmentVariable("LANNOTRO_SERVER_URL") ?? "http://203.0.113.10:3000/") + "api/launcher/status";
 
     public async Task<RealmStatusSnapshot> GetStatusAsync(CancellationToken cancellationToken = default)
     {
