@@ -56,7 +56,7 @@ public sealed class RealmService
                 CheckedAt = DateTimeOffset.Now
             };
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             throw;
         }

@@ -45,6 +45,12 @@ public sealed class RealmServiceTests
         var failed = await Answer(listener, service, 500, "{}");
         Assert.False(failed.ApiAvailable);
         Assert.Contains("500", failed.ErrorMessage);
+
+        var timedOutTask = service.GetStatusAsync();
+        var unanswered = await listener.GetContextAsync();
+        var timedOut = await timedOutTask;
+        unanswered.Response.Abort();
+        Assert.False(timedOut.ApiAvailable);
     }
 
     private static async Task<RealmStatusSnapshot> Answer(HttpListener listener, RealmService service, int statusCode, string body)
