@@ -57,14 +57,6 @@ namespace EllaVo
         private readonly RealmService realmService = new RealmService();
         private RealmStatusSnapshot? realmStatus;
 
-        private static readonly string ConfigFolder =
-            Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "EllaVo");
-
-        private static readonly string GamePathFile =
-            Path.Combine(ConfigFolder, "gamepath.txt");
-
         public MainWindow()
         {
             InitializeComponent();
@@ -1423,22 +1415,6 @@ namespace EllaVo
 
                 return false;
             }
-        }
-
-        private static void SaveWowPath(string wowPath)
-        {
-            Directory.CreateDirectory(ConfigFolder);
-            File.WriteAllText(GamePathFile, wowPath);
-        }
-
-        private static string? LoadSavedWowPath()
-        {
-            if (!File.Exists(GamePathFile))
-            {
-                return null;
-            }
-
-            return File.ReadAllText(GamePathFile).Trim();
         }
 
         private static void OpenWebPage(string url)
