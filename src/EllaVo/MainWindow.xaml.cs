@@ -1388,9 +1388,7 @@ namespace EllaVo
                 Multiselect = false
             };
 
-            var result = dialog.ShowDialog();
-
-            if (result != true)
+            if (dialog.ShowDialog() != true)
             {
                 return null;
             }
